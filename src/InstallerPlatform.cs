@@ -1,0 +1,8 @@
+namespace TelnoNix;
+
+internal enum InstallerPlatform
+{
+    Windows,
+    MacOS,
+    Linux
+}
