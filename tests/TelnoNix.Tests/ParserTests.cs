@@ -36,7 +36,7 @@ public sealed class CellularParserTests
         Assert.True(CellularProvisioner.IsWorkingXcyctelApn(row));
         Assert.False(CellularProvisioner.IsWorkingXcyctelApn(new(row) { ["user_length"] = "4" }));
         Assert.False(CellularProvisioner.IsWorkingXcyctelApn(new(row) { ["type"] = "default,mms" }));
-        Assert.False(CellularProvisioner.IsWorkingXcyctelApn(new(row) { ["proxy"] = "10.0.0.1" }));
+        Assert.False(CellularProvisioner.IsWorkingXcyctelApn(new(row) { ["proxy"] = "proxy.example.net" }));
         Assert.False(CellularProvisioner.IsWorkingXcyctelApn(new(row) { ["protocol"] = "IPV4V6" }));
     }
 

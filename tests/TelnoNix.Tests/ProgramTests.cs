@@ -182,6 +182,10 @@ public sealed class ProgramTests : IDisposable
         (code, output) = await Run("wifi", "status");
         Assert.Equal(0, code);
         Assert.Contains("\"ssid\": \"Depot\"", output);
+
+        (code, output) = await Run("wifi", "configure", "Depot", "--password", "12345");
+        Assert.Equal(1, code);
+        Assert.Contains("WPA2 passwords must contain 8 to 63 characters.", output);
     }
 
     [Fact]
