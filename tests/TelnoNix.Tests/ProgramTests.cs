@@ -225,14 +225,15 @@ public sealed class ProgramTests : IDisposable
     public async Task DriverStatusListsTheUsbDevices()
     {
         string devices = Path.Combine(_folder, "usb.txt");
-        File.WriteAllText(devices, "Android ADB Interface :: USB\\VID_2E04&PID_C025\\0123\n");
+        File.WriteAllText(devices, "Android ADB Interface :: USB\\VID_18D1&PID_4EE7\\0123\n");
         Environment.SetEnvironmentVariable("USB_STUB_DEVICES", devices);
 
         var (code, output) = await Run("driver", "status", "--profile", "uniwa-f400-android15-arm64");
 
         Assert.Equal(0, code);
         Assert.Contains("No bundled UNIWA F400 driver is present.", output);
-        Assert.Contains("Android ADB Interface :: USB\\VID_2E04&PID_C025\\0123", output);
+        Assert.Contains("Android ADB Interface :: USB\\VID_18D1&PID_4EE7\\0123", output);
+        Assert.Contains("UNIWA F400 USB ID USB\\VID_18D1&PID_4EE7: connected.", output);
     }
 
     [Fact]
