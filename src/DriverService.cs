@@ -61,7 +61,7 @@ internal sealed class DriverService
     {
         ProcessResult result = await _runner.RunAsync(
             "powershell.exe",
-            "-NoProfile -ExecutionPolicy Bypass -Command " + Quote("Get-CimInstance Win32_PnPEntity |\n  Where-Object { $_.PNPDeviceID -like 'USB\\\\VID_*' } |\n  Sort-Object Name |\n  ForEach-Object { '{0} :: {1}' -f $_.Name, $_.PNPDeviceID }"),
+            "-NoProfile -ExecutionPolicy Bypass -Command " + Quote("Get-CimInstance Win32_PnPEntity |\n  Where-Object { $_.PNPDeviceID -like 'USB\\VID_*' } |\n  Sort-Object Name |\n  ForEach-Object { '{0} :: {1}' -f $_.Name, $_.PNPDeviceID }"),
             cancellationToken);
         if (result.ExitCode != 0)
         {

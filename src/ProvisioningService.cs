@@ -235,9 +235,10 @@ internal sealed class ProvisioningService
             else
             {
                 log("Applying best-effort LED access for current boot...");
-                await _adb.ShellAsync(device.Serial, "setenforce 0", cancellationToken);
+                var ledUid = await _adb.PackageUidAsync(device.Serial, profile.PackageName, cancellationToken);
                 await _adb.ShellAsync(device.Serial,
-                    "chmod 666 /sys/class/leds/red/brightness /sys/class/leds/green/brightness /sys/class/leds/red/trigger /sys/class/leds/green/trigger",
+                    $"chown {ledUid}:{ledUid} /sys/class/leds/red/brightness /sys/class/leds/green/brightness /sys/class/leds/red/trigger /sys/class/leds/green/trigger; " +
+                    "chmod 644 /sys/class/leds/red/brightness /sys/class/leds/green/brightness /sys/class/leds/red/trigger /sys/class/leds/green/trigger",
                     cancellationToken);
                 await _adb.ShellAsync(device.Serial, "echo none > /sys/class/leds/red/trigger; echo none > /sys/class/leds/green/trigger", cancellationToken);
             }

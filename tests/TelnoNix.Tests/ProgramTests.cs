@@ -45,6 +45,9 @@ public sealed class ProgramTests : IDisposable
         Assert.Contains("1\\radioId=2300101", RadioSettings());
         Assert.Equal("net.vallevio.poc/.PocActivity", (string?)State()["home"]);
         Assert.Equal("2000", (await Shell("id -u")).Output.Trim());
+        Assert.True((bool)State()["enforcing"]!);
+        Assert.Equal("10123:10123", (string?)State()["owners"]!["/sys/class/leds/red/brightness"]);
+        Assert.False(File.GetUnixFileMode(Path.Combine(_radio, "root/sys/class/leds/red/brightness")).HasFlag(UnixFileMode.OtherWrite));
 
         (code, output) = await Run("install", "--config", _config, "--apk", _apk);
         Assert.Equal(0, code);
@@ -169,6 +172,7 @@ public sealed class ProgramTests : IDisposable
         var (code, output) = await Run("sim");
         Assert.Equal(0, code);
         Assert.Contains("SIM slot 1: XCYCTEL - qq / globaldata - IPv4.", output);
+        Assert.Equal(0, (await Run("sim", "--serial", "L71A2026001")).Code);
     }
 
     [Fact]
@@ -214,9 +218,12 @@ public sealed class ProgramTests : IDisposable
         await new AdbClient().InstallAsync("L71A2026001", _apk, CancellationToken.None);
         Assert.Equal(0, (await Run("autostart", "on")).Code);
         Assert.Equal("net.vallevio.poc/.PocActivity", (string?)State()["home"]);
+        var (code, output) = await Run("autostart", "--serial", "L71A2026001");
+        Assert.Equal(0, code);
+        Assert.Contains("Power-on startup on", output);
 
         await Run("autostart", "off");
-        var (code, output) = await Run("autostart");
+        (code, output) = await Run("autostart");
         Assert.Equal(0, code);
         Assert.Contains("Power-on startup off: the Home app is com.android.launcher3/.Launcher.", output);
     }
@@ -225,13 +232,14 @@ public sealed class ProgramTests : IDisposable
     public async Task DriverStatusListsTheUsbDevices()
     {
         string devices = Path.Combine(_folder, "usb.txt");
-        File.WriteAllText(devices, "Android ADB Interface :: USB\\VID_18D1&PID_4EE7\\0123\n");
+        File.WriteAllText(devices, "Android ADB Interface :: USB\\VID_18D1&PID_4EE7\\0123\nPCI Express Root Port :: PCI\\VEN_8086&DEV_A110\\3\n");
         Environment.SetEnvironmentVariable("USB_STUB_DEVICES", devices);
 
         var (code, output) = await Run("driver", "status", "--profile", "uniwa-f400-android15-arm64");
 
         Assert.Equal(0, code);
         Assert.Contains("No bundled UNIWA F400 driver is present.", output);
+        Assert.Contains("1 USB device(s) connected.", output);
         Assert.Contains("Android ADB Interface :: USB\\VID_18D1&PID_4EE7\\0123", output);
         Assert.Contains("UNIWA F400 USB ID USB\\VID_18D1&PID_4EE7: connected.", output);
     }
