@@ -235,10 +235,10 @@ internal sealed class ProvisioningService
             else
             {
                 log("Applying best-effort LED access for current boot...");
+                const string ledNodes = "/sys/class/leds/red/brightness /sys/class/leds/green/brightness /sys/class/leds/red/trigger /sys/class/leds/green/trigger";
                 var ledUid = await _adb.PackageUidAsync(device.Serial, profile.PackageName, cancellationToken);
                 await _adb.ShellAsync(device.Serial,
-                    $"chown {ledUid}:{ledUid} /sys/class/leds/red/brightness /sys/class/leds/green/brightness /sys/class/leds/red/trigger /sys/class/leds/green/trigger; " +
-                    "chmod 644 /sys/class/leds/red/brightness /sys/class/leds/green/brightness /sys/class/leds/red/trigger /sys/class/leds/green/trigger",
+                    $"chown {ledUid}:{ledUid} {ledNodes}; chmod 644 {ledNodes}",
                     cancellationToken);
                 await _adb.ShellAsync(device.Serial, "echo none > /sys/class/leds/red/trigger; echo none > /sys/class/leds/green/trigger", cancellationToken);
             }
