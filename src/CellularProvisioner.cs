@@ -37,7 +37,7 @@ internal sealed class CellularProvisioner
                 "Automatic SIM/APN setup requires a connected, supported L71.");
         }
         var sims = await adb.ShellAsync(device.Serial,
-            "content query --uri content://telephony/siminfo --projection '" +
+            $"content query --uri {SimUri} --projection '" +
             SimProjection + "' --where 'sim_id>=0'", cancel);
         Require(sims, "Android could not read the active SIM. Check USB debugging and retry.");
         var state = await adb.ShellAsync(device.Serial, "getprop gsm.sim.state", cancel);
@@ -220,7 +220,7 @@ internal sealed class CellularProvisioner
                 "--bind mmsc:s: --bind mmsproxy:s: --bind mmsport:s: " +
                 "--bind mvno_type:s: --bind mvno_match_data:s:";
             Require(await adb.ShellAsync(
-                serial, "content insert --uri content://telephony/carriers " + values, cancel),
+                serial, $"content insert --uri {ApnUri} " + values, cancel),
                 "Android could not create the XCYCTEL APN.");
             working = (await QueryApnsAsync(
                 serial, ApnUri, "numeric='45400' AND apn='globaldata'", cancel))
