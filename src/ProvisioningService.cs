@@ -740,8 +740,8 @@ internal sealed class ProvisioningService
                 cancellationToken);
             var useProvisionProvider = direct.ExitCode != 0;
             var externalDirectory = ExternalProvisionDirectory(profile);
-            var externalRequest = externalDirectory + "/vallevio-wifi-request.json";
-            var externalResult = externalDirectory + "/vallevio-wifi-result.json";
+            var externalRequest = externalDirectory + "/" + WifiRequestFile;
+            var externalResult = externalDirectory + "/" + WifiResultFile;
             if (useProvisionProvider)
             {
                 log("Private Wi-Fi access is unavailable; using the protected provisioning service.");
