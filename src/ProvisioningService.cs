@@ -818,8 +818,7 @@ internal sealed class ProvisioningService
         var radioId = ResolveActiveRadioId(selection.RadioIdentities, selection.ActiveRadioId);
         var server = selection.Server;
         var tempFile = Path.Combine(Path.GetTempPath(), $"vallevio-poc-{Guid.NewGuid():N}.conf");
-        var existingText = await ReadSettingsTextAsync(profile, selection.Device.Serial, cancellationToken);
-        var existingSettings = existingText ?? "";
+        var existingSettings = await ReadSettingsTextAsync(profile, selection.Device.Serial, cancellationToken) ?? "";
         var clientInstanceId = ResolveClientInstanceId(existingSettings);
         var text = new StringBuilder();
         text.Append(BuildIdentitySection(radioId, clientInstanceId));
