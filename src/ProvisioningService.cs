@@ -997,7 +997,7 @@ internal sealed class ProvisioningService
     }
 
     internal static bool ContentToolSupportsWrite(ProcessResult help)
-        => help.ExitCode == 0 && System.Text.RegularExpressions.Regex.IsMatch(
+        => help.ExitCode == 0 && Regex.IsMatch(
             help.CombinedOutput, @"(?im)^\s*usage:\s+(?:adb\s+shell\s+)?content\s+write\s+--uri\b");
 
     internal static bool ContentCommandSucceeded(ProcessResult result)
